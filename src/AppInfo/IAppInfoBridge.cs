@@ -1,0 +1,11 @@
+namespace DrasaTra.AppInfo;
+
+public interface IAppInfoBridge
+{
+    AppInfo GetAppInfo();
+
+    void Register(KioskBridge bridge)
+    {
+        bridge.RegisterQuery("getAppInfo", [], args => GetAppInfo());
+    }
+}
