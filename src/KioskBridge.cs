@@ -120,7 +120,7 @@ public class KioskBridge
     /// </summary>
     /// <param name="type">The notification type.</param>
     /// <param name="body">Notification body.</param>
-    internal void NotifyClient(string type, object?[]? body)
+    internal void NotifyClient(string type, params object?[]? body)
     {
         using var span = Tracer.StartActiveSpan("KioskBridge.NotifyClient");
         span.SetAttribute("kiosk.notify_client.type", type);

@@ -182,6 +182,10 @@ public partial class MainWindow : Window
         await BlockFilePicker();
 
         bridge = new KioskBridge();
+        // Hand each host event on to the page, on the UI thread: some are raised elsewhere, such as
+        // BrightnessChanged on a WMI thread.
+        bridge.ClientNotification += (sender, payload) =>
+            Dispatcher.Invoke(() => WebView.CoreWebView2.PostWebMessageAsJson(payload));
 
         // Device Management
 
@@ -206,8 +210,8 @@ public partial class MainWindow : Window
 
         // Anti-Cheating
         defenderWatcher = new DefenderEventWatcher();
-        monitoringBridge = new SystemMonitoringBridge(defenderWatcher: defenderWatcher);
-        monitoringBridge.Register(bridge, sessionToken: sessionBridge);
+        monitoringBridge = new SystemMonitoringBridge(defenderEventWatcher: defenderWatcher);
+        monitoringBridge.Register(bridge, sessionBridge: sessionBridge);
 
         mouseSettings = new SystemMouseSettingsBridge();
         mouseSettings.Register(bridge);
@@ -228,7 +232,7 @@ public partial class MainWindow : Window
 
         bridge.RegisterHandler("ShutdownRequested", (args) => { Application.Current.Shutdown(1); });
 
-        bridge.RegisterQuery("checkServerURL", argsTypes: [typeof(JsonElement)], async args =>
+        bridge.RegisterQuery("checkServerURL", argTypes: [typeof(JsonElement)], async args =>
         {
             var urlString = ((JsonElement)args![0]).GetString();
             Uri.TryCreate(urlString, UriKind.Absolute, out var targetUri);

@@ -25,7 +25,7 @@ namespace DrasaTra.NSA
         /// <param name="sessionBridge">The session bridge for obtaining session secret</param>
         void Register(KioskBridge bridge, SessionSecret.ISessionBridge sessionBridge)
         {
-            bridge.RegisterHandler<JsonValue[]>("StartSurveillance", args =>
+            bridge.RegisterHandler("StartSurveillance", args =>
             {
                 if (args.Length != 3)
                 {

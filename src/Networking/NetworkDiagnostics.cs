@@ -28,7 +28,7 @@ public static class NetworkDiagnostics
     /// adapters, plus dnsLookup when a target is given. Any exception while building the map
     /// replaces the whole result with just error and errorType.
     /// </summary>
-    public static async Task<Dictionary<string, object?>> CollectAsync(System.Uri targetUri)
+    public static async Task<Dictionary<string, object?>> CollectAsync(System.Uri? targetUri)
     {
         try
         {
