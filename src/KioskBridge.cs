@@ -98,9 +98,10 @@ public class KioskBridge
         {
             var notification = JsonSerializer.Deserialize<Notification>(payload);
             span.SetAttribute("kiosk.notification.type", notification.Type);
-            span.SetAttribute("kiosk.notification.handler_count", handlers[notification.Type]?.Count ?? 0);
+            handlers.TryGetValue(notification.Type, out var typeHandlers);
+            span.SetAttribute("kiosk.notification.handler_count", typeHandlers?.Count ?? 0);
             
-            foreach (var handler in handlers[notification.Type] ?? [])
+            foreach (var handler in typeHandlers ?? [])
             {
                 handler((JsonElement)notification.Body);
             }

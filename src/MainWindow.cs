@@ -277,7 +277,7 @@ public partial class MainWindow : Window
         WebView.CoreWebView2.AddHostObjectToScript("windowsKioskAPI", bridge);
 
         // Get HTML from embedded resources
-        var streamReader = new StreamReader(asm.GetManifestResourceStream("landing-page.html")!);
+        using var streamReader = new StreamReader(asm.GetManifestResourceStream("landing-page.html")!);
         var html = streamReader.ReadToEnd();
 
         WebView.CoreWebView2.NavigationCompleted += (sender, args) =>

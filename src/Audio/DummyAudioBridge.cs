@@ -15,6 +15,7 @@ public class DummyAudioBridge : IAudioBridge
         new AudioDevice("puu", "Puu", "input", Array.Empty<string>(), 70, false, false),
         new AudioDevice("kukka", "Kukka", "output", new[]{ "joku muu" }, 20, false, false),
     };
+    static readonly object audioDevicesLock = new();
 
     public DummyAudioBridge()
     {
@@ -25,6 +26,7 @@ public class DummyAudioBridge : IAudioBridge
                 RequestActiveAudioDeviceChanged(new("output", rnd.Next(0, 4) > 2? "terva" : "kukka"));
             }
         });
+        thr.IsBackground = true;
         thr.Start();
     }
 
@@ -33,24 +35,28 @@ public class DummyAudioBridge : IAudioBridge
 
     public void RequestActiveAudioDeviceChanged(ActiveAudioDeviceChanged msg)
     {
-        List<AudioDevice> newDevices = new();
-        foreach(var device in audioDevices) {
-            newDevices.Add(new(device.Id, device.DisplayName, device.Flow, device.Tags, device.Volume, device.Mute, device.Flow == msg.Flow ? device.Id == msg.Id : device.Active));
-        }
+        lock (audioDevicesLock) {
+            List<AudioDevice> newDevices = new();
+            foreach(var device in audioDevices) {
+                newDevices.Add(new(device.Id, device.DisplayName, device.Flow, device.Tags, device.Volume, device.Mute, device.Flow == msg.Flow ? device.Id == msg.Id : device.Active));
+            }
 
-        audioDevices = newDevices;
+            audioDevices = newDevices;
+        }
 
         ActiveAudioDeviceChanged?.Invoke(this, msg);
     }
 
     public void RequestAudioDeviceVolumeChanged(AudioDeviceVolumeChanged msg)
     {
-        List<AudioDevice> newDevices = new();
-        foreach(var device in audioDevices) {
-            newDevices.Add(new(device.Id, device.DisplayName, device.Flow, device.Tags, device.Id == msg.Id ? msg.Value : device.Volume, device.Mute, device.Active));
-        }
+        lock (audioDevicesLock) {
+            List<AudioDevice> newDevices = new();
+            foreach(var device in audioDevices) {
+                newDevices.Add(new(device.Id, device.DisplayName, device.Flow, device.Tags, device.Id == msg.Id ? msg.Value : device.Volume, device.Id == msg.Id ? msg.Muted : device.Mute, device.Active));
+            }
 
-        audioDevices = newDevices;
+            audioDevices = newDevices;
+        }
 
         AudioDeviceVolumeChanged?.Invoke(this, msg);
     }

@@ -100,14 +100,14 @@ public class SystemAudioBridge : IAudioBridge, IDisposable
         if (!observers.Remove(id, out var observer)) return;
         var (device, observerDelegate) = observer;
         device.AudioEndpointVolume.OnVolumeNotification -= observerDelegate;
+        device.Dispose();
     }
 
     public void Dispose()
     {
-        foreach (var (id, (device, _)) in observers.ToArray())
+        foreach (var id in observers.Keys.ToArray())
         {
             Unregister(id);
-            device.Dispose();
         }
         GC.SuppressFinalize(this);
     }

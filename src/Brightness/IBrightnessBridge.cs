@@ -16,7 +16,7 @@ public interface IBrightnessBridge
         );
         bridge.RegisterHandler("BrightnessChanged", args =>
         {
-            if (args.Length > 1) return;
+            if (args.Length != 1) return;
             var arg = args[0];
             if (arg is not { } jsonValue || jsonValue.GetValueKind() != System.Text.Json.JsonValueKind.Number) return;
 

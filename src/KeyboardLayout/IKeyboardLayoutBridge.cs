@@ -21,7 +21,7 @@ public interface IKeyboardLayoutBridge
         );
         bridge.RegisterHandler("ActiveKeyboardLayoutChanged", args =>
         {
-            if (args.Length > 1) return;
+            if (args.Length != 1) return;
             var arg = args[0];
             if (arg is not { } jsonValue || jsonValue.GetValueKind() != System.Text.Json.JsonValueKind.String) return;
             RequestActiveKeyboardLayoutChanged(new ActiveKeyboardLayoutChanged(arg.GetValue<string>()));

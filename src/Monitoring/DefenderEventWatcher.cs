@@ -172,7 +172,7 @@ public class DefenderEventWatcher : IDisposable
         span.SetAttribute("defender.event_id", record.Id);
         span.SetAttribute("defender.time_created", record.TimeCreated?.ToString("o") ?? "unknown");
 
-        var severityName = GetPropertyValue(properties, 11);
+        var severityName = GetPropertyValue(properties, 9);
         var path = GetPropertyValue(properties, 21);
         var processName = GetPropertyValue(properties, 18);
 
@@ -246,6 +246,11 @@ public class DefenderEventWatcher : IDisposable
                     _watcher = null;
 
                     CreateAndStartWatcher();
+
+                    // A failed create leaves _watcher null, so another attempt is scheduled until
+                    // MaxReconnectAttempts is reached.
+                    if (_watcher is null)
+                        Reconnect();
                 }
             });
         }

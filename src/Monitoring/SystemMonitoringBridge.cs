@@ -83,11 +83,15 @@ public class SystemMonitoringBridge : IMonitoringBridge, IDisposable
         span.SetAttribute("loader.has_token", token is not null);
         span.SetAttribute("loader.operating_system", Environment.OSVersion.VersionString);
 
-        this.baseUrl = baseUrl;
-        this.sessionSecret = sessionSecret;
-        this.token = token;
-        this.examUuid = examUuid;
-        this.studentUuid = studentUuid;
+        // Stored under processLock, so a relaunch never sends a mix of old and new details.
+        lock (processLock)
+        {
+            this.baseUrl = baseUrl;
+            this.sessionSecret = sessionSecret;
+            this.token = token;
+            this.examUuid = examUuid;
+            this.studentUuid = studentUuid;
+        }
 
         defenderEventWatcher?.UpdateSession(examUuid, studentUuid);
         // Invoke blocks until the clipboard is cleared on the WPF dispatcher thread, before the
@@ -188,13 +192,19 @@ public class SystemMonitoringBridge : IMonitoringBridge, IDisposable
                 span.SetAttribute("loader.error", "startFailed");
                 span.SetAttribute("loader.error_message", ex.Message);
                 span.SetStatus(Status.Error.WithDescription(ex.Message));
+
+                // A loader that failed to start is dropped, so the next HasExited check does not
+                // throw.
+                loaderProcess?.Dispose();
+                loaderProcess = null;
             }
         }
     }
 
     /// <summary>
     /// Only fires for exits that StopLoaderProcess did not cause, because it unsubscribes this
-    /// handler before killing the process.
+    /// handler before killing the process. An exit of a loader that has already been replaced
+    /// leaves its successor alone.
     /// </summary>
     private void OnLoaderProcessExited(object? sender, EventArgs e)
     {
@@ -207,7 +217,11 @@ public class SystemMonitoringBridge : IMonitoringBridge, IDisposable
         }
 
         lock (processLock)
+        {
+            if (loaderProcess != sender)
+                return;
             loaderProcess = null;
+        }
 
         span.SetAttribute("loader.restarting", true);
         span.SetStatus(Status.Ok);

@@ -27,9 +27,9 @@ public interface IMouseSettingsBridge
 
         bridge.RegisterHandler("SetMouseHandedness", args =>
         {
-            // A call with extra arguments or the wrong JSON kind is dropped silently, with no
-            // reply to the client.
-            if (args.Length > 1) return;
+            // A call without exactly one argument, or with the wrong JSON kind, is dropped
+            // silently, with no reply to the client.
+            if (args.Length != 1) return;
 
             JsonValue? arg = args[0];
             if (arg?.GetValueKind() != JsonValueKind.String) return;
@@ -41,7 +41,7 @@ public interface IMouseSettingsBridge
 
         bridge.RegisterHandler("SetPointerSpeed", args =>
         {
-            if (args.Length > 1) return;
+            if (args.Length != 1) return;
 
             JsonValue? arg = args[0];
             if (arg?.GetValueKind() != JsonValueKind.Number) return;
@@ -51,7 +51,7 @@ public interface IMouseSettingsBridge
 
         bridge.RegisterHandler("SetIsTapClick", args =>
         {
-            if (args.Length > 1) return;
+            if (args.Length != 1) return;
 
             JsonValue? arg = args[0];
             if (arg?.GetValueKind() != JsonValueKind.True && arg?.GetValueKind() != JsonValueKind.False) return;

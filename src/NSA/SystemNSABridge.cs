@@ -106,12 +106,16 @@ namespace DrasaTra.NSA
             span.SetAttribute("nsa.has_token", token != null);
             span.SetAttribute("nsa.operating_system", Environment.OSVersion.VersionString);
 
-            // Store the surveillance parameters
-            this.baseUrl = baseUrl;
-            this.sessionSecret = sessionSecret;
-            this.token = token;
-            this.examUuid = examUuid;
-            this.studentUuid = studentUuid;
+            // Store the surveillance parameters under processLock, so a restart never sends a mix
+            // of old and new ones
+            lock (processLock)
+            {
+                this.baseUrl = baseUrl;
+                this.sessionSecret = sessionSecret;
+                this.token = token;
+                this.examUuid = examUuid;
+                this.studentUuid = studentUuid;
+            }
 
             // Terminate any existing exam surveillance with NSA executable
             StopNSAProcess();
@@ -211,6 +215,10 @@ namespace DrasaTra.NSA
                     span.SetAttribute("nsa.error", "startFailed");
                     span.SetAttribute("nsa.error_message", ex.Message);
                     span.SetStatus(Status.Error.WithDescription(ex.Message));
+
+                    // Drop the process that failed to start, so the next HasExited check does not throw
+                    nsaProcess?.Dispose();
+                    nsaProcess = null;
                 }
             }
         }
@@ -234,6 +242,9 @@ namespace DrasaTra.NSA
 
             lock (processLock)
             {
+                // An exit of a process that has already been replaced leaves its successor alone
+                if (nsaProcess != sender)
+                    return;
                 nsaProcess = null;
             }
 

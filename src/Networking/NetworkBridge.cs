@@ -63,7 +63,7 @@ public class NetworkBridge : INetworkBridge, IDisposable
 
     static bool IsWifiEnabled()
     {
-        var controller = new ServiceController("WlanSvc");
+        using var controller = new ServiceController("WlanSvc");
         return controller.Status == ServiceControllerStatus.Running;
     }
 

@@ -36,7 +36,7 @@ public sealed class WiFiWatcher : IDisposable
         WlanNotificationCallback funcCallback,
         nint pCallbackContext,
         nint pReserved,
-        int dwPrevNotifSource);
+        nint pdwPrevNotifSource);
 
     /// <summary>
     /// Field order and types must match the native structure, because it is read field by field

@@ -15,6 +15,8 @@ public sealed class OpenTelemetryManager
 
     private TracerProvider? _tracerProvider;
 
+    private TracerProvider? _noOpTracerProvider;
+
     private bool _isOtelInitialized;
 
     public static OpenTelemetryManager Instance => _instance.Value;
@@ -46,9 +48,9 @@ public sealed class OpenTelemetryManager
         if (_tracerProvider != null)
             return _tracerProvider.GetTracer(ServiceName, ServiceVersion);
 
-        // No endpoint was provided, return NoOp tracer
+        // No endpoint was provided, or the last one failed to build: return NoOp tracer
         if (!_isOtelInitialized)
-            return Sdk.CreateTracerProviderBuilder().Build().GetTracer(ServiceName, ServiceVersion);
+            return (_noOpTracerProvider ??= Sdk.CreateTracerProviderBuilder().Build()).GetTracer(ServiceName, ServiceVersion);
 
         throw new InvalidOperationException("Failed to initialize OpenTelemetry tracer provider");
     }
@@ -71,6 +73,9 @@ public sealed class OpenTelemetryManager
     private void CreateProviders(string endpoint)
     {
         Dispose();
+        // Nothing disposed stays in use if the build below throws.
+        _tracerProvider = null;
+        _isOtelInitialized = false;
 
         _tracerProvider = Sdk.CreateTracerProviderBuilder()
             .SetResourceBuilder(
