@@ -20,11 +20,11 @@ public static class MouseHookManager
     private const int WM_LBUTTONUP = 0x0202;
     private const int WM_RBUTTONDOWN = 0x0204;
     private const int WM_RBUTTONUP = 0x0205;
-    private static LowLevelKeyboardProc _proc = HookCallback;
+    private static LowLevelMouseProc _proc = HookCallback;
 
     private static IntPtr _hookID = IntPtr.Zero;
 
-    private static IntPtr SetHook(LowLevelKeyboardProc proc)
+    private static IntPtr SetHook(LowLevelMouseProc proc)
     {
         using var curProcess = Process.GetCurrentProcess();
         using var curModule = curProcess.MainModule;
@@ -33,7 +33,7 @@ public static class MouseHookManager
           NativeMethods.GetModuleHandle(moduleName), 0);
     }
 
-    private delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+    private delegate IntPtr LowLevelMouseProc(int nCode, IntPtr wParam, IntPtr lParam);
 
     private static IntPtr HookCallback(int nCode, IntPtr wParam, IntPtr lParam)
     {
