@@ -437,7 +437,7 @@ public partial class MainWindow : Window
             {
                 detail = detail[..ErrorDetailMaxLength] + "...[truncated]";
             }
-            var ed = new Dictionary<string, object>
+            var exceptionDetails = new Dictionary<string, object>
             {
                 ["type"] = ex.GetType().Name,
                 ["message"] = ex.Message,
@@ -445,9 +445,9 @@ public partial class MainWindow : Window
             };
             if (ex is HttpRequestException httpEx)
             {
-                ed["httpRequestError"] = httpEx.HttpRequestError.ToString();
+                exceptionDetails["httpRequestError"] = httpEx.HttpRequestError.ToString();
             }
-            details["exception"] = ed;
+            details["exception"] = exceptionDetails;
         }
         details["diagnostics"] = await NetworkDiagnostics.CollectAsync(targetUri);
         return new Dictionary<string, object>
@@ -461,11 +461,11 @@ public partial class MainWindow : Window
     private void CloseWebView()
     {
         // Kill the WebView so that user does not have access to browser window
-        var p = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(WebView.CoreWebView2.BrowserProcessId));
+        var browserProcess = System.Diagnostics.Process.GetProcessById(Convert.ToInt32(WebView.CoreWebView2.BrowserProcessId));
         WebView.Dispose();
         try
         {
-            p.WaitForExit(5000); // wait max 5 seconds
+            browserProcess.WaitForExit(5000); // wait max 5 seconds
         }
         catch (Exception) { } // ignore
     }

@@ -7,7 +7,7 @@ public interface ISessionBridge
 {
     void Register(KioskBridge bridge)
     {
-        bridge.RegisterHandler("SessionChanged", SetSessionTokenFromDictionary);
+        bridge.RegisterHandler("SessionChanged", SetSessionTokenFromArgs);
     }
 
     void SetSessionSecret(string value);
@@ -16,7 +16,7 @@ public interface ISessionBridge
     string? GetSessionSecret();
     string GetToken();
 
-    private void SetSessionTokenFromDictionary(JsonValue[] args)
+    private void SetSessionTokenFromArgs(JsonValue[] args)
     {
         if (args.Length != 2)
         {

@@ -79,15 +79,15 @@ public sealed class UserSwitchWatcher : IDisposable
         span.SetAttribute("user_switch.reason", e.Reason.ToString());
         try
         {
-            var dispatcher = Application.Current;
-            if (dispatcher == null)
+            var application = Application.Current;
+            if (application == null)
             {
                 span.SetAttribute("user_switch.dispatcher_available", false);
                 span.SetStatus(Status.Ok);
                 return;
             }
 
-            dispatcher.Dispatcher.BeginInvoke(new Action(HandleConsoleDisconnect));
+            application.Dispatcher.BeginInvoke(new Action(HandleConsoleDisconnect));
             span.SetAttribute("user_switch.dispatcher_available", true);
             span.SetAttribute("user_switch.shutdown_dispatched", true);
             span.SetStatus(Status.Ok);
@@ -129,12 +129,12 @@ public sealed class UserSwitchWatcher : IDisposable
                 return;
             }
 
-            var dispatcher = Application.Current;
-            if (dispatcher == null)
+            var application = Application.Current;
+            if (application == null)
             {
                 return;
             }
-            dispatcher.Shutdown(1);
+            application.Shutdown(1);
         }
         catch (Exception ex)
         {
