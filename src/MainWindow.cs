@@ -234,7 +234,7 @@ public partial class MainWindow : Window
 
         bridge.RegisterQuery("checkServerURL", argTypes: [typeof(JsonElement)], async args =>
         {
-            var urlString = ((JsonElement)args![0]).GetString();
+            var urlString = ((JsonElement)args[0]).GetString();
             Uri.TryCreate(urlString, UriKind.Absolute, out var targetUri);
             try
             {
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
 
     private void ApplyZoomStep()
     {
-        WebView.ZoomFactor = (double)ZoomSteps[currentZoomStepIndex] / 100.0;
+        WebView.ZoomFactor = ZoomSteps[currentZoomStepIndex] / 100.0;
     }
 
     private void ZoomIn()

@@ -53,11 +53,10 @@ public class SystemBrightnessBridge : IBrightnessBridge
     {
         var normalizedValue = Math.Clamp(value, 0, 100);
 
-        using var method = wmiMonitorBrightnessMethods.GetInstances();
+        using var instances = wmiMonitorBrightnessMethods.GetInstances();
         var p = new object[] { 1, normalizedValue };
-        foreach (var o in method)
+        foreach (ManagementObject mo in instances)
         {
-            var mo = (ManagementObject)o;
             mo.InvokeMethod("WmiSetBrightness", p);
         }
     }
@@ -67,10 +66,9 @@ public class SystemBrightnessBridge : IBrightnessBridge
     /// </summary>
     public int GetBrightness()
     {
-        using var brightness = wmiMonitorBrightness.GetInstances();
-        foreach (var o in brightness)
+        using var instances = wmiMonitorBrightness.GetInstances();
+        foreach (ManagementObject mo in instances)
         {
-            var mo = (ManagementObject)o;
             return Convert.ToInt32(mo.GetPropertyValue("CurrentBrightness"));
         }
         return 0;

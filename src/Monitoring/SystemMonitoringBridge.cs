@@ -294,8 +294,8 @@ public class SystemMonitoringBridge : IMonitoringBridge, IDisposable
         {
             if (loaderProcess is not null && !loaderProcess.HasExited)
             {
-                span?.SetAttribute("loader.stopping_process", true);
-                span?.SetAttribute("loader.pid", loaderProcess.Id);
+                span.SetAttribute("loader.stopping_process", true);
+                span.SetAttribute("loader.pid", loaderProcess.Id);
 
                 try
                 {
@@ -306,19 +306,19 @@ public class SystemMonitoringBridge : IMonitoringBridge, IDisposable
                     loaderProcess.Kill();
                     loaderProcess.WaitForExit();
 
-                    span?.SetAttribute("loader.process_stopped", true);
-                    span?.SetAttribute("loader.exit_code", loaderProcess.ExitCode);
+                    span.SetAttribute("loader.process_stopped", true);
+                    span.SetAttribute("loader.exit_code", loaderProcess.ExitCode);
                 }
                 catch (Exception ex)
                 {
-                    span?.SetAttribute("loader.error", "stopFailed");
-                    span?.SetAttribute("loader.error_message", ex.Message);
-                    span?.SetStatus(Status.Error.WithDescription(ex.Message));
+                    span.SetAttribute("loader.error", "stopFailed");
+                    span.SetAttribute("loader.error_message", ex.Message);
+                    span.SetStatus(Status.Error.WithDescription(ex.Message));
                 }
             }
             else
             {
-                span?.SetAttribute("loader.no_process_to_stop", true);
+                span.SetAttribute("loader.no_process_to_stop", true);
             }
 
             // Also releases the handle of a process that had already exited, so loaderProcess is
@@ -326,8 +326,7 @@ public class SystemMonitoringBridge : IMonitoringBridge, IDisposable
             loaderProcess?.Dispose();
             loaderProcess = null;
 
-            if (span is not null)
-                span.SetStatus(Status.Ok);
+            span.SetStatus(Status.Ok);
         }
     }
 }

@@ -330,8 +330,8 @@ namespace DrasaTra.NSA
             {
                 if (nsaProcess != null && !nsaProcess.HasExited)
                 {
-                    span?.SetAttribute("nsa.stopping_process", true);
-                    span?.SetAttribute("nsa.pid", nsaProcess.Id);
+                    span.SetAttribute("nsa.stopping_process", true);
+                    span.SetAttribute("nsa.pid", nsaProcess.Id);
 
                     try
                     {

@@ -31,15 +31,8 @@ public sealed class OpenTelemetryManager
 
         lock (_lock)
         {
-            try
-            {
-                CreateProviders(endpoint);
-                _isOtelInitialized = true;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            CreateProviders(endpoint);
+            _isOtelInitialized = true;
         }
     }
 
