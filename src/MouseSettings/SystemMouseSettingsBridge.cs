@@ -54,7 +54,7 @@ public class SystemMouseSettingsBridge : IMouseSettingsBridge
         // Out-of-range values are pinned, so 0 becomes 1 and 25 becomes 20. The same clamped value
         // also becomes the touchpad cursor speed.
         int pointerSpeed = Math.Clamp(speed, 1, 20);
-        NativeMethods.SystemParametersInfo(SPI_SETMOUSESPEED, 0u, new nint(pointerSpeed), 0u);
+        NativeMethods.SystemParametersInfo(SPI_SETMOUSESPEED, 0u, new nint(pointerSpeed), SPIF_NONE);
         UpdateTouchpadParameters(parameters =>
         {
             parameters.cursorSpeed = (uint)pointerSpeed;
@@ -87,7 +87,7 @@ public class SystemMouseSettingsBridge : IMouseSettingsBridge
 
     private static int GetPointerSpeed()
     {
-        NativeMethods.SystemParametersInfoGet(SPI_GETMOUSESPEED, 0u, out int speed, 0u);
+        NativeMethods.SystemParametersInfoGet(SPI_GETMOUSESPEED, 0u, out int speed, SPIF_NONE);
         return speed;
     }
 
